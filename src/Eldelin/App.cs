@@ -8,6 +8,7 @@ using System.IO;
 using Microsoft.Win32;
 
 using Base;
+using Debug = Base.Debug;
 
 namespace Eldelin
 {
