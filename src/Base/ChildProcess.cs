@@ -59,6 +59,8 @@ namespace Base
 
         public void Dispose()
         {
+            if (ProcessReaper != null)
+                ProcessReaper.Remove(_process);
             _process.Dispose();
         }
     }

@@ -20,10 +20,13 @@ namespace Base
         public void Add(Process p)
         {
             lock (_children)
-            {
-                _children.RemoveAll(c => c.HasExited);
                 _children.Add(p);
-            }
+        }
+
+        public void Remove(Process p)
+        {
+            lock (_children)
+                _children.Remove(p);
         }
 
         void KillAll()
