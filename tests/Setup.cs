@@ -95,17 +95,23 @@ namespace ZalleRo.Tests
             _last.StandardInput.WriteLine(line);
         }
 
-        // Whether a process whose command line holds this file of the folder runs, after killing it if asked.
+        // Whether a process whose command line holds this file of the folder runs; kill ends them.
         public bool Runs(string file, bool kill = false)
         {
-            var p = Process.Start(kill ? "pkill" : "pgrep", "-f \"" + Path.Combine(Dir, file) + "\"");
+            return Find(Path.Combine(Dir, file), kill);
+        }
+
+        static bool Find(string pattern, bool kill)
+        {
+            var p = Process.Start(kill ? "pkill" : "pgrep", (kill ? "-9 -f \"" : "-f \"") + pattern + "\"");
             p.WaitForExit();
             return p.ExitCode == 0;
         }
 
         public void Dispose()
         {
-            Process.Start("pkill", "-f \"" + Root + "\"").WaitForExit();
+            while (Find(Root, true))
+                Thread.Sleep(200);
             try
             {
                 Directory.Delete(Root, true);
