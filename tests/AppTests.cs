@@ -10,6 +10,14 @@ namespace ZalleRo.Tests
     {
         const string Menu = "|-|Launch at startup?|-|Quit";
 
+        // Kills a helper, then sees the status go down and, 2 s later, up again.
+        static void KillAndSeeItRestarted(Setup s, string helper, string slots)
+        {
+            s.Runs(helper, kill: true);
+            var down = s.WaitFor("ZalleRo Status: Not Running (" + slots + ")");
+            Assert.True(s.WaitFor("ZalleRo Status: Running") - down >= TimeSpan.FromSeconds(1.5));
+        }
+
         [Fact]
         public void StartShowsTheMenuAndRunsOnceBothHelpersAreUp()
         {
@@ -35,9 +43,7 @@ namespace ZalleRo.Tests
                 Thread.Sleep(1000);
                 Assert.Equal(0, s.Count("RAATServer.exe x"));
 
-                s.Runs("RAATServer.exe", kill: true);
-                var down = s.WaitFor("ZalleRo Status: Not Running (.o)");
-                Assert.True(s.WaitFor("ZalleRo Status: Running") - down >= TimeSpan.FromSeconds(1.5));
+                KillAndSeeItRestarted(s, "RAATServer.exe", ".o");
                 s.WaitFor("RAATServer.exe x");
             }
         }
@@ -52,9 +58,7 @@ namespace ZalleRo.Tests
                 s.WaitFor("RAATServer.exe -app=Kitchen -logtoconsole");
                 s.WaitFor("ZalleRoHelper.exe -app=Kitchen -logtoconsole -app=Kitchen -logtoconsole");
 
-                s.Runs("ZalleRoHelper.exe", kill: true);
-                var down = s.WaitFor("ZalleRo Status: Not Running (o.)");
-                Assert.True(s.WaitFor("ZalleRo Status: Running") - down >= TimeSpan.FromSeconds(1.5));
+                KillAndSeeItRestarted(s, "ZalleRoHelper.exe", "o.");
                 s.WaitFor("ZalleRoHelper.exe -app=Kitchen");
             }
         }

@@ -28,7 +28,7 @@ namespace Base
         {
         }
 
-        public ChildProcess(Process running)
+        internal ChildProcess(Process running)
         {
             _process = running;
         }
