@@ -39,7 +39,8 @@ namespace ZalleRo.Tests
             return File.ReadAllText(Path.Combine(Home, ".local/share", app, "log.txt"));
         }
 
-        // Runs an exe of the folder as `mono EXE ARGS`; env holds NAME=VALUE pairs.
+        // Runs an exe of the folder as `mono EXE ARGS`; env holds NAME=VALUE pairs. From now on
+        // WaitFor reads only what this process (and what it starts) prints.
         public Process Start(string exe, string args = "", params string[] env)
         {
             var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Dir, exe) + "\" " + args)
@@ -53,12 +54,14 @@ namespace ZalleRo.Tests
             info.EnvironmentVariables.Remove("XDG_DATA_HOME");
             foreach (var e in env)
                 info.EnvironmentVariables[e.Split('=')[0]] = e.Substring(e.IndexOf('=') + 1);
+            lock (_lines)
+                _used.UnionWith(Enumerable.Range(0, _lines.Count));
             _last = Process.Start(info);
             _last.OutputDataReceived += (s, e) =>
             {
                 lock (_lines)
                 {
-                    if (e.Data != null)
+                    if (e.Data != null && s == _last)
                         _lines.Add(Tuple.Create(DateTime.Now, e.Data));
                     Monitor.PulseAll(_lines);
                 }
