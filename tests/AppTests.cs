@@ -86,8 +86,8 @@ namespace ZalleRo.Tests
                 s.WaitFor("Launch at startup?|");
                 s.Send("Launch at startup?");
                 s.WaitFor("Launch at startup?*|");
-                p.StandardInput.Close();
-                p.WaitForExit(10000);
+                s.Send("Quit");
+                Assert.True(p.WaitForExit(10000));
                 Assert.Contains("\"ZalleRo\"", File.ReadAllText(values));
                 Assert.Contains(Path.Combine(s.Dir, "ZalleRo.exe"), File.ReadAllText(values));
 
@@ -95,8 +95,8 @@ namespace ZalleRo.Tests
                 s.WaitFor("Launch at startup?*|");
                 s.Send("Launch at startup?");
                 s.WaitFor("Launch at startup?|");
-                p.StandardInput.Close();
-                p.WaitForExit(10000);
+                s.Send("Quit");
+                Assert.True(p.WaitForExit(10000));
                 Assert.DoesNotContain("\"ZalleRo\"", File.ReadAllText(values));
             }
         }

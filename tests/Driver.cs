@@ -25,7 +25,8 @@ namespace ZalleRo.Tests
                     var item = Items().Cast<MenuItem>().First(i => i.Text == line);
                     Eldelin.App.Instance.InvokeOnMainThread(() => item.PerformClick());
                 }
-                Environment.Exit(1);
+                // Ends the process as the program's own exit does, but leaves the helpers to the reaper.
+                Eldelin.App.Instance.InvokeOnMainThread(() => { Eldelin.App.Instance.GuiQuit(); Environment.Exit(1); });
             }) { IsBackground = true }.Start();
             typeof(MeldaZa.Application).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
         }
