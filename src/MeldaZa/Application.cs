@@ -102,10 +102,11 @@ namespace MeldaZa
 					System.Environment.Exit(0);
 				} catch(Exception e) {
 					try {
-						System.IO.Directory.Delete(app1);
+						if (System.IO.Directory.Exists(app1))
+							System.IO.Directory.Delete(app1);
 						if (oldtmp != null) {
 							System.IO.Directory.Delete(app0);
-							System.IO.Directory.Move(System.IO.Path.Combine(oldtmp.FullName, title + ".app"), app0);
+							System.IO.Directory.Move(oldtmp.FullName, app0);
 						}
 					} catch {}
 					display_fatal_error("Cannot launch " + title, "Application install post-update failed (9387421). Please install the latest software at http://vendor.example/", e);
