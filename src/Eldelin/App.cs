@@ -328,7 +328,6 @@ namespace Eldelin
                 Thread.Sleep(100);
             }
 
-            Utils.Exit(10);
             Log.WriteError("Failed to acquire exclusive lock");
             Utils.Exit(10);
         }
