@@ -490,12 +490,14 @@ namespace Eldelin
 
                 try
                 {
-                    var key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run");
-                    // This only returns true when the Run entry matches the current exe path
-                    // exactly, so moving the exe makes it read as off. A missing key throws inside
-                    // the try, which also gives false.
-                    if (((string)key.GetValue("ZalleRo")) == ourpath)
-                        return true;
+                    using (var key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run"))
+                    {
+                        // This only returns true when the Run entry matches the current exe path
+                        // exactly, so moving the exe makes it read as off. A missing key throws inside
+                        // the try, which also gives false.
+                        if (((string)key.GetValue("ZalleRo")) == ourpath)
+                            return true;
+                    }
                 }
                 catch
                 {
@@ -512,7 +514,8 @@ namespace Eldelin
                 {
                     try
                     {
-                        Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run", true).SetValue("ZalleRo", ourpath);
+                        using (var key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run", true))
+                            key.SetValue("ZalleRo", ourpath);
                     }
                     catch (Exception e)
                     {
@@ -524,7 +527,8 @@ namespace Eldelin
                     try
                     {
                         // Passing false means a missing value is not treated as an error.
-                        Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run", true).DeleteValue("ZalleRo", false);
+                        using (var key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run", true))
+                            key.DeleteValue("ZalleRo", false);
                     }
                     catch (Exception e)
                     {
