@@ -364,8 +364,8 @@ namespace Eldelin
 
         /// <summary>
         /// For each file the order is: delete _old, rename the current file to _old, then move _new
-        /// into place. If any step throws, the method returns false at once, and swaps that already
-        /// succeeded remain in place.
+        /// into place. If any step throws, the method returns at once, true if an earlier file was
+        /// already swapped, and swaps that already succeeded remain in place.
         /// </summary>
         bool UpdateExists()
         {
@@ -412,7 +412,7 @@ namespace Eldelin
                 }
                 catch
                 {
-                    return false;
+                    return changed;
                 }
 
                 try
@@ -421,7 +421,7 @@ namespace Eldelin
                 }
                 catch
                 {
-                    return false;
+                    return changed;
                 }
 
                 try
@@ -430,7 +430,7 @@ namespace Eldelin
                 }
                 catch
                 {
-                    return false;
+                    return changed;
                 }
 
                 changed = true;
@@ -456,7 +456,7 @@ namespace Eldelin
                 }
                 catch
                 {
-                    return false;
+                    return changed;
                 }
 
                 try
@@ -465,7 +465,7 @@ namespace Eldelin
                 }
                 catch
                 {
-                    return false;
+                    return changed;
                 }
 
                 try
@@ -474,7 +474,7 @@ namespace Eldelin
                 }
                 catch
                 {
-                    return false;
+                    return changed;
                 }
 
                 changed = true;
