@@ -16,7 +16,7 @@ namespace Eldelin
     {
         const int RESTART_DELAY_SECONDS = 2;
 
-        const int _PROCESSES = 2;
+        const int PROCESS_COUNT = 2;
 
         static EventWaitHandle s_event;
 
@@ -54,7 +54,7 @@ namespace Eldelin
             GuiSystemRun(new App(argv), argv);
         }
 
-        ChildProcess[] _p = new ChildProcess[_PROCESSES];
+        ChildProcess[] _p = new ChildProcess[PROCESS_COUNT];
 
         public App(string[] argv)
         {
@@ -83,7 +83,7 @@ namespace Eldelin
             }
 
             var lockobj = new object();
-            var allgood = new bool[_PROCESSES];
+            var allgood = new bool[PROCESS_COUNT];
 
             // Set main UI status.
             InvokeOnMainThread(() =>
