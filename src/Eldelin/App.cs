@@ -581,8 +581,7 @@ namespace Eldelin
             // If no icon resource is found, the tray icon is shown without an image.
             if (iconpath != null)
             {
-                var icon = new Icon(iconpath);
-                _systrayicon.Icon = icon;
+                _systrayicon.Icon = new Icon(iconpath);
             }
         }
 
